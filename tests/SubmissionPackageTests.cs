@@ -4,7 +4,6 @@ namespace NY.Submission.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.IO.Compression;
-    using System.Linq;
     using System.Reflection;
     using System.Text;
     using NY.Business.Default;
@@ -21,20 +20,10 @@ namespace NY.Submission.Tests
         private const string StyleSheet = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\">"
             + "<xsl:template match=\"/\"><Styled><xsl:copy-of select=\"*\"/></Styled></xsl:template></xsl:stylesheet>";
 
-        /// <summary>
-        /// Each plug-in with its state and IRS efile paths and the folders of its byte-array and
-        /// efile manifests.
-        /// </summary>
-        public static readonly TheoryData<Type, SubmissionPackagePaths, SubmissionPackagePaths, string, string> Plugins =
-            new TheoryData<Type, SubmissionPackagePaths, SubmissionPackagePaths, string, string>
-            {
-                { typeof(NYBusinessDefaultEfile), SubmissionPackagePaths.OtDocument, SubmissionPackagePaths.IrsOtDocument, "SubmissionConfirmation", "OtDocument" },
-                { typeof(NYIndividualDefaultEfile), SubmissionPackagePaths.EFILE, SubmissionPackagePaths.IRS_EFILE, "MEF", "EFILE" },
-            };
-
         [Theory]
-        [MemberData(nameof(Plugins))]
-        public void KeyIsTheAttributeAndTheBuiltFileName(Type type, SubmissionPackagePaths statePath, SubmissionPackagePaths irsPath, string byteManifests, string efileManifests)
+        [InlineData(typeof(NYBusinessDefaultEfile))]
+        [InlineData(typeof(NYIndividualDefaultEfile))]
+        public void KeyIsTheAttributeAndTheBuiltFileName(Type type)
         {
             var package = Create(type);
 
@@ -43,7 +32,8 @@ namespace NY.Submission.Tests
         }
 
         [Theory]
-        [MemberData(nameof(Plugins))]
+        [InlineData(typeof(NYBusinessDefaultEfile), SubmissionPackagePaths.OtDocument, SubmissionPackagePaths.IrsOtDocument, "SubmissionConfirmation", "OtDocument")]
+        [InlineData(typeof(NYIndividualDefaultEfile), SubmissionPackagePaths.EFILE, SubmissionPackagePaths.IRS_EFILE, "MEF", "EFILE")]
         public void BuildWritesEfilesManifestsAndAttachmentsUnderTheirPaths(Type type, SubmissionPackagePaths statePath, SubmissionPackagePaths irsPath, string byteManifests, string efileManifests)
         {
             var package = Create(type);
@@ -59,7 +49,7 @@ namespace NY.Submission.Tests
             package.AddFederalAttachment("federal.pdf", Encoding.UTF8.GetBytes("federal"));
             var entries = Build(package);
 
-            string state = statePath == SubmissionPackagePaths.OtDocument ? "OtDocument" : "EFILE";
+            string state = statePath.ToString();
             Assert.Equal(
                 new[]
                 {
@@ -77,8 +67,9 @@ namespace NY.Submission.Tests
         }
 
         [Theory]
-        [MemberData(nameof(Plugins))]
-        public void NullEfileAndPathsOtherThanTheDocumentsThrow(Type type, SubmissionPackagePaths statePath, SubmissionPackagePaths irsPath, string byteManifests, string efileManifests)
+        [InlineData(typeof(NYBusinessDefaultEfile), SubmissionPackagePaths.OtDocument)]
+        [InlineData(typeof(NYIndividualDefaultEfile), SubmissionPackagePaths.EFILE)]
+        public void NullEfileAndPathsOtherThanTheDocumentsThrow(Type type, SubmissionPackagePaths statePath)
         {
             var package = Create(type);
 
